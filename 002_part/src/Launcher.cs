@@ -123,7 +123,7 @@ internal static class Launcher {
             candidates.Add(Path.Combine(parent, "Broadsword", "Ultima Online Classic"));
             candidates.Add(Path.Combine(parent, "Ultima Online Classic"));
         }
-        string drive = Path.GetPathRoot(Environment.SystemDirectory);
+        string drive = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar);
         candidates.Add(Path.Combine(drive, "World of UO"));
         candidates.Add(Path.Combine(drive, "Ultima Online Classic"));
         // Candidates are tried in the order they were added: registry entries first, current user
