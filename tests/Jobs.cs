@@ -19,15 +19,12 @@ public class Jobs {
     }
 
     [Fact]
-    public void UpdateInstallsAfterTheLauncherEndedAndRollsBackOnFailure() {
+    public void UpdateInstallsAfterTheLauncherEndsAndRollsBackOnFailure() {
         string home = Support.Folder();
         string setup = Support.Copy("Setup.exe", Support.Folder());
-        int ended;
-        using (Process process = Process.Start("true")) {
-            process.WaitForExit();
-            ended = process.Id;
-        }
-        Assert.Equal(0, Support.Run(setup, "--update " + ended, home));
+        // The first run waits for a process that is still running, the second gets it when it has ended.
+        int pid = Process.Start("sleep", "1").Id;
+        Assert.Equal(0, Support.Run(setup, "--update " + pid, home));
         string install = Path.Combine(home, "Elderion Launcher");
         foreach (string name in Support.Payload)
             Assert.Equal(Support.Embedded(setup, name), File.ReadAllBytes(Path.Combine(install, name)));
@@ -37,7 +34,7 @@ public class Jobs {
         File.Delete(Path.Combine(install, "shard.json"));
         File.Delete(Path.Combine(install, "guide.txt"));
         Directory.CreateDirectory(Path.Combine(install, "guide.txt"));
-        Assert.NotEqual(0, Support.Run(setup, "--update " + ended, home));
+        Assert.NotEqual(0, Support.Run(setup, "--update " + pid, home));
         Assert.Equal("old", File.ReadAllText(Path.Combine(install, "Elderion Launcher.exe")));
         Assert.False(File.Exists(Path.Combine(install, "shard.json")));
         Assert.Equal(new[] { "guide.txt" }, Directory.GetDirectories(install).Select(Path.GetFileName));

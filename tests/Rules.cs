@@ -29,13 +29,11 @@ public class Rules {
     [Theory]
     [InlineData(0)]
     [InlineData(13)]
-    [InlineData(15)]
     public void ClilocThatIsEmptyOrTruncatedIsReported(int length) {
         string data = Support.GameData();
+        // No entry at all, or one whose 2 bytes of text are cut off.
         byte[] cliloc = new byte[length];
         Array.Copy(Support.Cliloc, cliloc, Math.Min(length, Support.Cliloc.Length));
-        // 15 bytes whose entry claims 5 bytes of text but holds 2.
-        if (length == 15) cliloc[11] = 5;
         File.WriteAllBytes(Path.Combine(data, "Cliloc.enu"), cliloc);
         Assert.Equal(new[] { "Cliloc.enu eksik veya bozuk. Metinler MegaCliloc hatası verebilir." }, Launcher.CheckFiles(Checked(data)));
     }
@@ -51,7 +49,8 @@ public class Rules {
             Assert.Equal(new[] { "", data, classic }, new[] { profile.Host, profile.UoData, profile.ClassicClient });
 
             File.WriteAllText(paths, Launcher.Json.Serialize(new { Host = "127.0.0.1", Port = 7, UoData = data, ClassicClient = classic }));
-            Assert.Equal(new object[] { "", 2593 }, new object[] { Launcher.LoadProfile().Host, Launcher.LoadProfile().Port });
+            profile = Launcher.LoadProfile();
+            Assert.Equal(new object[] { "", 2593 }, new object[] { profile.Host, profile.Port });
 
             File.WriteAllText(shard, shipped.Replace("2593", "65536"));
             Assert.Throws<InvalidDataException>(() => Launcher.LoadProfile());

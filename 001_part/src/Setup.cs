@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 
 internal static class Setup
@@ -34,9 +35,10 @@ internal static class Setup
                 {
                     // Waits up to ten seconds for the running launcher to exit so its executable
                     // can be replaced; an ArgumentException means the process has already gone,
-                    // and updating continues.
+                    // and updating continues. HasExited is polled because Mono's WaitForExit returns
+                    // at once for a process that is not its own child.
                     using (Process old = Process.GetProcessById(pid))
-                        if (!old.WaitForExit(10000))
+                        if (!SpinWait.SpinUntil(() => old.HasExited, 10000))
                             throw new IOException("Launcher kapanmadı.");
                 }
                 catch (ArgumentException) { }
