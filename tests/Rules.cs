@@ -65,15 +65,15 @@ public class Rules {
         string wanted = Support.Folder(), other = Support.Folder();
         Support.Copy("client.exe", wanted);
         Support.Copy("ClassicUO.exe", other, "client.exe");
-        string[] keys = { "Elderion Test A", "Elderion Test B" };
+        string[] keys = { "Elderion Test A", "Elderion Test B" }, folders = { wanted, other };
         using (RegistryKey uninstall = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall")) {
             try {
-                foreach (var (key, folder) in keys.Zip(new[] { wanted, other }, (key, folder) => (key, folder))) {
-                    File.WriteAllBytes(Path.Combine(folder, "Cliloc.enu"), Support.Cliloc);
-                    File.WriteAllText(Path.Combine(folder, "Tiledata.mul"), "tiledata");
-                    using (RegistryKey entry = uninstall.CreateSubKey(key)) {
+                for (int index = 0; index < keys.Length; index++) {
+                    File.WriteAllBytes(Path.Combine(folders[index], "Cliloc.enu"), Support.Cliloc);
+                    File.WriteAllText(Path.Combine(folders[index], "Tiledata.mul"), "tiledata");
+                    using (RegistryKey entry = uninstall.CreateSubKey(keys[index])) {
                         entry.SetValue("DisplayName", "Ultima Online Classic");
-                        entry.SetValue("InstallLocation", folder);
+                        entry.SetValue("InstallLocation", folders[index]);
                     }
                 }
                 Assert.Equal(wanted, Launcher.FindGameData("7.0.20.0"));
