@@ -81,8 +81,8 @@ sealed class LauncherWindow : Form
         var links = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(0, 8, 0, 0) };
         AddLink(links, "Web sitesi", profile.Website);
         AddLink(links, "Forum", profile.Forum);
-        AddLink(links, "Resmî oyun dosyaları", "https://uo.com/client-download/");
-        AddLink(links, "ClassicUO", "https://www.classicuo.eu/");
+        AddLink(links, "Resmî oyun dosyaları", Launcher.OfficialUo);
+        AddLink(links, "ClassicUO", Launcher.OfficialClassic);
         layout.Controls.Add(links, 0, 2);
         layout.SetColumnSpan(links, 2);
 
