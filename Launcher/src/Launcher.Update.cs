@@ -57,10 +57,9 @@ internal static class Updates {
             handler.AllowAutoRedirect = false;
             using (var client = new HttpClient(handler)) {
                 client.Timeout = TimeSpan.FromSeconds(45);
-                UpdateManifest manifest;
                 Version remote;
                 Uri package;
-                manifest = Updates.VerifyManifest(
+                UpdateManifest manifest = VerifyManifest(
                     await client.GetStringAsync(feed),
                     profile.UpdatePublicModulus
                 );

@@ -47,8 +47,7 @@ internal static class Setup
             if (!update && MessageBox.Show("Elderion Launcher bu kullanıcı için kurulacak." + Environment.NewLine + Environment.NewLine + path, "Elderion Kurulumu", MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK)
                 return 0;
             Install(path);
-            Process launched = Process.Start(Path.Combine(path, Payload[0]));
-            launched.Dispose();
+            Process.Start(Path.Combine(path, Payload[0])).Dispose();
             return 0;
         }
         catch (Exception exception)
