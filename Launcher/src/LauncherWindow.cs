@@ -54,11 +54,11 @@ sealed class LauncherWindow : Form
         layout.SetColumnSpan(top, 2);
         var tabs = new TabControl { Dock = DockStyle.Fill };
         var guide = new TabPage(" Oyuncu rehberi ") { BackColor = Card };
-        var notes = new TabPage(" Yenilikler ve duyurular ") { BackColor = Card };
+        var news = new TabPage(" Yenilikler ve duyurular ") { BackColor = Card };
         guide.Controls.Add(ReadPage("guide.txt"));
-        notes.Controls.Add(ReadPage("news.txt"));
+        news.Controls.Add(ReadPage("news.txt"));
         tabs.TabPages.Add(guide);
-        tabs.TabPages.Add(notes);
+        tabs.TabPages.Add(news);
         layout.Controls.Add(tabs, 0, 1);
 
         var panel = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(13), BackColor = Card, RowCount = 5 };
